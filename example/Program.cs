@@ -41,8 +41,12 @@ namespace Example
 
 			list.MouseDown += delegate( object sender, MouseEventArgs e )
 			{
+				if ( e.Clicks != 2 )
+				{
+					return;
+				}
 				ListViewHitTestInfo hit = list.HitTest( e.Location );
-				if ( e.Clicks == 2 && hit.SubItem != null )
+				if ( hit.SubItem != null )
 				{
 					list.EditCell( hit.Item.Index, hit.Item.SubItems.IndexOf( hit.SubItem ) );
 				}

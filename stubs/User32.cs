@@ -76,7 +76,7 @@ namespace Stubs
 		public static IntPtr SendMessage( IntPtr h, int msg, IntPtr w, IntPtr l )
 		{
 			Control c = Control.FromHandle( h );
-			ListView lv = ( c as ListView ) ?? ( c == null ? null : c.Parent as ListView );
+			ListView lv = ListViewOf( c );
 			switch ( msg )
 			{
 				case LVM_GETHEADER:
@@ -232,6 +232,12 @@ namespace Stubs
 			return o.GetType().GetField( name, Inner ).GetValue( o );
 		}
 
+		///<summary>The list view that is the control, or that holds it as a child (its header)</summary>
+		private static ListView ListViewOf( Control c )
+		{
+			return ( c as ListView ) ?? ( c == null ? null : c.Parent as ListView );
+		}
+
 		private static Control Header( ListView lv )
 		{
 			return ( Control )typeof( ListView ).GetField( "header_control", Inner ).GetValue( lv );
@@ -296,7 +302,7 @@ namespace Stubs
 			public bool PreFilterMessage( ref Message m )
 			{
 				Control c = Control.FromHandle( m.HWnd );
-				ListView lv = ( c as ListView ) ?? ( c == null ? null : c.Parent as ListView );
+				ListView lv = ListViewOf( c );
 				if ( lv == null )
 				{
 					return false;
