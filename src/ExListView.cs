@@ -63,9 +63,10 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 		protected static Point GetMessagePos()
 		{
 			UInt32 val = api_GetMessagePos();
-			// GetMessagePos packs the screen X in the low word and Y in the high word. The value
+			// GetMessagePos packs the screen X in the low word and Y in the high word, each signed,
+			// as monitors left of or above the primary one have negative coordinates. The value
 			// 0x00C80064 unpacks to (100, 200).
-			return new Point( LOWORD( val ), HIWORD( val ) );
+			return new Point( ( short )LOWORD( val ), ( short )HIWORD( val ) );
 		}
 		protected static int LOWORD( UInt32 val )
 		{
@@ -151,7 +152,7 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 			public int dwDrawStage;
 			public IntPtr hdc;
 			public RECT rc;
-			public int dwItemSpec;
+			public IntPtr dwItemSpec;
 			public int uItemState;
 			public IntPtr lItemlParam;
 		}
@@ -167,7 +168,7 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 		protected struct NMHDR
 		{
 			public IntPtr hwndFrom;
-			public int idFrom;
+			public IntPtr idFrom;
 			public int code;
 		}
 
@@ -326,6 +327,11 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 					m_textbox.Dispose();
 					m_textbox = null;
 				}
+				if ( m_imageList != null )
+				{
+					m_imageList.Dispose();
+					m_imageList = null;
+				}
 			}
 			base.Dispose( disposing );
 		}
@@ -385,9 +391,13 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 				m_sortOnColumnClick = value;
 				if ( !m_sortOnColumnClick )
 				{
-					// Turning automatic sorting off removes the arrow and the remembered column.
-					// The Sorting setter then hands ordering back to the base ListView.
+					// Turning automatic sorting off removes the arrow, the remembered column and the
+					// default comparer. The Sorting setter then hands ordering back to the base ListView.
 					SetColumnSortImage( m_sortColumn, SortOrder.None );
+					if ( ListViewItemSorter is ListItemComparer )
+					{
+						ListViewItemSorter = null;
+					}
 					Sorting = SortOrder.None;
 					m_sortColumn = -1;
 				}
@@ -452,10 +462,11 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 			{
 				SetColumnSortImage( oldIndex, SortOrder.None );
 			}
-			// A negative new index means no sort column. The old image has already been cleared
-			// and nothing else is drawn.
+			// A negative new index means no sort column. The old image has already been cleared,
+			// the old column is no longer tracked, and nothing else is drawn.
 			if ( newIndex < 0 )
 			{
+				m_filteredColumns.Remove( oldIndex );
 				return;
 			}
 			SetColumnSortImage( newIndex, Sorting );
@@ -671,6 +682,11 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 			LVCOLUMN lvc = new LVCOLUMN();
 			lvc.mask = LVCF_FMT | LVCF_IMAGE;
 			lvc.fmt = LVCFMT_IMAGE | LVCFMT_BITMAP_ON_RIGHT;
+			if ( columnIndex >= 0 && columnIndex < m_columns.Count )
+			{
+				// The format replaces the column's own, so its alignment is carried over.
+				lvc.fmt |= ( int )m_columns[ columnIndex ].TextAlign & LVCFMT_JUSTIFYMASK;
+			}
 			switch( order )
 			{
 				case SortOrder.Ascending:
@@ -733,6 +749,7 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 					graph.Dispose();
 					graph = null;
 				}
+				sf.Dispose();
 			}
 
 			return maxWidth;
@@ -774,6 +791,7 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 					graph.Dispose();
 					graph = null;
 				}
+				sf.Dispose();
 			}
 
 			// The 10 pixels are cell padding added once after the widest cell or header is found.
@@ -1232,8 +1250,11 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 							int i = ( int )o;
 							Rectangle bounds;
 							GetColumnHeaderRect( i, out bounds );
-							Graphics g = Graphics.FromHdc( m.WParam );
-							g.FillRectangle ( new SolidBrush( Color.Purple ), bounds );
+							using ( Graphics g = Graphics.FromHdc( m.WParam ) )
+							using ( SolidBrush brush = new SolidBrush( Color.Purple ) )
+							{
+								g.FillRectangle ( brush, bounds );
+							}
 						}
 					}
 					break;
@@ -1287,9 +1308,9 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 					NMLVCUSTOMDRAW nmlvcustomdraw = ( NMLVCUSTOMDRAW )( m.GetLParam( typeof( NMLVCUSTOMDRAW ) ) );
 					// dwItemSpec is the row being painted. The bound check protects against paints
 					// that run while items are being removed.
-					if ( nmlvcustomdraw.nmcd.dwItemSpec < Items.Count )
+					if ( nmlvcustomdraw.nmcd.dwItemSpec.ToInt32() < Items.Count )
 					{
-						ListViewItem lvi = Items[ nmlvcustomdraw.nmcd.dwItemSpec ];
+						ListViewItem lvi = Items[ nmlvcustomdraw.nmcd.dwItemSpec.ToInt32() ];
 						if( nmlvcustomdraw.iSubItem == 0 )
 						{
 							// Only subitem 0 is handled. It sets the whole item's back colour to

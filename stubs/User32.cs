@@ -42,11 +42,16 @@ namespace Stubs
 		private const BindingFlags Inner = BindingFlags.Instance | BindingFlags.NonPublic;
 
 #pragma warning disable 0649 // idFrom, iButton and pitem stay zero
-		private struct NMHEADER
+		private struct NMHDR
 		{
 			public IntPtr hwndFrom;
-			public int idFrom;
+			public IntPtr idFrom;
 			public int code;
+		}
+
+		private struct NMHEADER
+		{
+			public NMHDR hdr;
 			public int iItem;
 			public int iButton;
 			public IntPtr pitem;
@@ -260,8 +265,8 @@ namespace Stubs
 		private static void Notify( ListView lv, Control header, int code, int item )
 		{
 			NMHEADER nm = new NMHEADER();
-			nm.hwndFrom = header.Handle;
-			nm.code = code;
+			nm.hdr.hwndFrom = header.Handle;
+			nm.hdr.code = code;
 			nm.iItem = item;
 			IntPtr p = Marshal.AllocHGlobal( Marshal.SizeOf( typeof( NMHEADER ) ) );
 			Marshal.StructureToPtr( nm, p, false );

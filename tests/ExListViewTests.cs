@@ -106,6 +106,8 @@ public class ExListViewTests : IDisposable
 		TestListView lv = Show( "b,1", "c,3", "a,2" );
 		lv.Sorting = SortOrder.Ascending;
 		lv.SortColumn = 1;
+		lv.Sort();
+		Assert.Equal( "b a c", lv.Texts( 0 ) );
 		Assert.Equal( 0, lv.Columns[ 1 ].ImageIndex );
 		lv.SortOnColumnClick = false;
 		Assert.Equal( -1, lv.SortColumn );
@@ -370,6 +372,8 @@ public class ExListViewTests : IDisposable
 		lv.CustomDraw( 0, 0 );
 		Assert.Equal( lv.BackColor, lv.Items[ 0 ].BackColor );
 		lv.ClickColumn( 0 );
+		lv.CustomDraw( 0, 1 );
+		Assert.Equal( lv.BackColor, lv.Items[ 0 ].BackColor );
 		lv.CustomDraw( 0, 0 );
 		Assert.Equal( Color.WhiteSmoke.ToArgb(), lv.Items[ 0 ].BackColor.ToArgb() );
 

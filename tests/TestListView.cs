@@ -85,33 +85,33 @@ public class TestListView : ExListView
 		return SendMessage( Handle, msg, wParam, lParam );
 	}
 
-	///<summary>Sends a WM_NOTIFY from the header, laid out as NMHEADER</summary>
+	///<summary>Sends a WM_NOTIFY from the header, laid out as Windows lays out NMHEADER: hwndFrom
+	///and idFrom are pointer-sized, then code, then iItem after the NMHDR</summary>
 	public void Notify( int code, int item )
 	{
-		NMHEADER nm = new NMHEADER();
-		nm.hdr.hwndFrom = SendMessage( Handle, LVM_GETHEADER, IntPtr.Zero, IntPtr.Zero );
-		nm.hdr.code = code;
-		nm.iItem = item;
-		SendStruct( WM_NOTIFY, nm );
+		int p = IntPtr.Size;
+		IntPtr nm = Marshal.AllocHGlobal( 6 * p );
+		Marshal.Copy( new byte[ 6 * p ], 0, nm, 6 * p );
+		Marshal.WriteIntPtr( nm, 0, SendMessage( Handle, LVM_GETHEADER, IntPtr.Zero, IntPtr.Zero ) );
+		Marshal.WriteInt32( nm, 2 * p, code );
+		Marshal.WriteInt32( nm, 3 * p, item );
+		Send( WM_NOTIFY, IntPtr.Zero, nm );
+		Marshal.FreeHGlobal( nm );
 	}
 
-	///<summary>Sends the reflected custom-draw notification for a sub-item of a row</summary>
+	///<summary>Sends the reflected custom-draw notification for a sub-item of a row, laid out as
+	///Windows lays out NMLVCUSTOMDRAW: dwItemSpec is pointer-sized, iSubItem follows the colours</summary>
 	public void CustomDraw( int row, int subItem )
 	{
-		NMLVCUSTOMDRAW cd = new NMLVCUSTOMDRAW();
-		cd.nmcd.hdr.hwndFrom = Handle;
-		cd.nmcd.hdr.code = NM_CUSTOMDRAW;
-		cd.nmcd.dwDrawStage = CDDS_SUBITEMPREPAINT;
-		cd.nmcd.dwItemSpec = row;
-		cd.iSubItem = subItem;
-		SendStruct( OCM_NOTIFY, cd );
-	}
-
-	private void SendStruct( int msg, object data )
-	{
-		IntPtr p = Marshal.AllocHGlobal( Marshal.SizeOf( data ) );
-		Marshal.StructureToPtr( data, p, false );
-		Send( msg, IntPtr.Zero, p );
-		Marshal.FreeHGlobal( p );
+		int p = IntPtr.Size;
+		IntPtr cd = Marshal.AllocHGlobal( 8 * p + 28 );
+		Marshal.Copy( new byte[ 8 * p + 28 ], 0, cd, 8 * p + 28 );
+		Marshal.WriteIntPtr( cd, 0, Handle );
+		Marshal.WriteInt32( cd, 2 * p, NM_CUSTOMDRAW );
+		Marshal.WriteInt32( cd, 3 * p, CDDS_SUBITEMPREPAINT );
+		Marshal.WriteIntPtr( cd, 5 * p + 16, new IntPtr( row ) );
+		Marshal.WriteInt32( cd, 8 * p + 24, subItem );
+		Send( OCM_NOTIFY, IntPtr.Zero, cd );
+		Marshal.FreeHGlobal( cd );
 	}
 }
