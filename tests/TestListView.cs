@@ -90,13 +90,13 @@ public class TestListView : ExListView
 	public void Notify( int code, int item )
 	{
 		int p = IntPtr.Size;
-		IntPtr nm = Marshal.AllocHGlobal( 6 * p );
-		Marshal.Copy( new byte[ 6 * p ], 0, nm, 6 * p );
-		Marshal.WriteIntPtr( nm, 0, SendMessage( Handle, LVM_GETHEADER, IntPtr.Zero, IntPtr.Zero ) );
-		Marshal.WriteInt32( nm, 2 * p, code );
-		Marshal.WriteInt32( nm, 3 * p, item );
-		Send( WM_NOTIFY, IntPtr.Zero, nm );
-		Marshal.FreeHGlobal( nm );
+		IntPtr header = SendMessage( Handle, LVM_GETHEADER, IntPtr.Zero, IntPtr.Zero );
+		SendBlock( WM_NOTIFY, 6 * p, nm =>
+		{
+			Marshal.WriteIntPtr( nm, 0, header );
+			Marshal.WriteInt32( nm, 2 * p, code );
+			Marshal.WriteInt32( nm, 3 * p, item );
+		} );
 	}
 
 	///<summary>Sends the reflected custom-draw notification for a sub-item of a row, laid out as
@@ -104,14 +104,23 @@ public class TestListView : ExListView
 	public void CustomDraw( int row, int subItem )
 	{
 		int p = IntPtr.Size;
-		IntPtr cd = Marshal.AllocHGlobal( 8 * p + 28 );
-		Marshal.Copy( new byte[ 8 * p + 28 ], 0, cd, 8 * p + 28 );
-		Marshal.WriteIntPtr( cd, 0, Handle );
-		Marshal.WriteInt32( cd, 2 * p, NM_CUSTOMDRAW );
-		Marshal.WriteInt32( cd, 3 * p, CDDS_SUBITEMPREPAINT );
-		Marshal.WriteIntPtr( cd, 5 * p + 16, new IntPtr( row ) );
-		Marshal.WriteInt32( cd, 8 * p + 24, subItem );
-		Send( OCM_NOTIFY, IntPtr.Zero, cd );
-		Marshal.FreeHGlobal( cd );
+		SendBlock( OCM_NOTIFY, 8 * p + 28, cd =>
+		{
+			Marshal.WriteIntPtr( cd, 0, Handle );
+			Marshal.WriteInt32( cd, 2 * p, NM_CUSTOMDRAW );
+			Marshal.WriteInt32( cd, 3 * p, CDDS_SUBITEMPREPAINT );
+			Marshal.WriteIntPtr( cd, 5 * p + 16, new IntPtr( row ) );
+			Marshal.WriteInt32( cd, 8 * p + 24, subItem );
+		} );
+	}
+
+	///<summary>Sends msg with a zeroed block of size bytes, filled in by fill, as its lParam</summary>
+	private void SendBlock( int msg, int size, Action<IntPtr> fill )
+	{
+		IntPtr block = Marshal.AllocHGlobal( size );
+		Marshal.Copy( new byte[ size ], 0, block, size );
+		fill( block );
+		Send( msg, IntPtr.Zero, block );
+		Marshal.FreeHGlobal( block );
 	}
 }
