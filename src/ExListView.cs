@@ -1765,23 +1765,23 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 
 			// notify hide
 			Point info = ( Point )( m_textbox.Tag );
-			int colIndex = info.X;
-			// The tag is read as X = column, Y = row, the reverse of the m_textbox_done reading; a
-			// column of -1 selects the header-edit event.
-			int rowIndex = info.Y;
-			DebugUtil.Assert( rowIndex >= 0 );
+			int rowIndex = info.X;
+			// The tag holds X = row, Y = column, as m_textbox_done reads it; a row of -1 selects
+			// the header-edit event.
+			int colIndex = info.Y;
+			DebugUtil.Assert( colIndex >= 0 );
 			// Each hide raises exactly one event: HideColumnLabelEdit for a header edit,
 			// HideCellEdit for a cell edit.
-			if ( colIndex == -1 )
+			if ( rowIndex == -1 )
 			{
 				string s = null;
-				LabelEditEventArgs leea = new LabelEditEventArgs( rowIndex, s );
+				LabelEditEventArgs leea = new LabelEditEventArgs( colIndex, s );
 				OnHideColumnLabelEdit( leea );
 			}
 			else
 			{
 				string s = null;
-				ListViewCellEditEventArgs lvceea = new ListViewCellEditEventArgs( colIndex, rowIndex, s );
+				ListViewCellEditEventArgs lvceea = new ListViewCellEditEventArgs( rowIndex, colIndex, s );
 				OnHideCellEdit( lvceea );
 			}
 		}
