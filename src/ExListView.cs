@@ -992,10 +992,7 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 				// old parameter is returing an incorrect value. Initiall this code was used in
 				// the OnItemChecked and OnItemUnchecked events respectively, but had to 
 				// reevaluate this solution for the reason described above.
-				System.Windows.Forms.Message m = System.Windows.Forms.Message.Create( this.Handle, AcDxPublishUi.ExListView.WM_AFTER_ITEM_CHECK, 
-					new IntPtr( ice.Index ), new IntPtr( bChecked ? 1 : 0 ) );
-  
-				PostMessage( m.HWnd, m.Msg, m.WParam, m.LParam );
+				PostMessage( this.Handle, WM_AFTER_ITEM_CHECK, new IntPtr( ice.Index ), new IntPtr( bChecked ? 1 : 0 ) );
 			}
 		}
 
@@ -1112,8 +1109,8 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 				// This is the private message posted from OnItemCheck. WParam holds the item index
 				// and LParam holds 1 for checked or 0 for unchecked, which is the state expected
 				// once the check change has been applied.
-				int iItemIndex = ( ( IntPtr )m.WParam ).ToInt32();
-				bool bChecked = ( ( ( IntPtr )m.LParam ).ToInt32() == 0 ) ? false : true;
+				int iItemIndex = m.WParam.ToInt32();
+				bool bChecked = m.LParam.ToInt32() != 0;
 				if ( Items != null )
 				{
 					// Items can be removed between posting and receipt, so an index that has gone
@@ -1284,7 +1281,6 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 			// Get the notification structure
 			NMCUSTOMDRAW nmcustomdraw = ( NMCUSTOMDRAW )( m.GetLParam( typeof( NMCUSTOMDRAW ) ) );
 
-			IntPtr tmp = Handle;
 			// Reflected notifications can come from another window. Only this list view's own
 			// custom draw is answered.
 			if ( nmcustomdraw.hdr.hwndFrom != this.Handle )
@@ -1368,7 +1364,6 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 				// (45 << 16) = 0x002D0078, so the click lands at (120, 45) whatever X the user
 				// clicked.
 				int l = lparam.ToInt32();
-				int lo = LOWORD( ( UInt32 )l );
 				int hi = HIWORD( ( UInt32 )l );
 				// pin X at the end of the first column
 				int xVal = m_columns[0].Width;
@@ -1877,13 +1872,9 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 			}
 			if ( !bCancelled )
 			{
-				IntPtr hwndControl = new System.IntPtr( 0 );
-				IntPtr wParam = new System.IntPtr( 0 );
-				IntPtr lParam = new System.IntPtr( 0 );
-				// The hide is posted for the reason given at WM_HIDE_CH_TEXTBOX. The handle,
-				// wParam and lParam locals above carry no data.
-				System.Windows.Forms.Message m = System.Windows.Forms.Message.Create( this.Handle, WM_HIDE_CH_TEXTBOX, wParam, lParam );
-				PostMessage( m.HWnd, m.Msg, m.WParam, m.LParam );
+				// The hide is posted for the reason given at WM_HIDE_CH_TEXTBOX; wParam and lParam
+				// carry no data.
+				PostMessage( this.Handle, WM_HIDE_CH_TEXTBOX, IntPtr.Zero, IntPtr.Zero );
 			}
 			else
 			{
