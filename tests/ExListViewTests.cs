@@ -8,7 +8,7 @@ using Xunit;
 
 [assembly: CollectionBehavior( DisableTestParallelization = true )]
 
-///<summary>One test a job of ../shared/JOBS.md, then the rules and branches it rests on</summary>
+///<summary>One test for each thing the control does, then the rules and branches it rests on</summary>
 public class ExListViewTests : IDisposable
 {
 	private const int WM_SIZE = 0x0005;
@@ -40,7 +40,7 @@ public class ExListViewTests : IDisposable
 		return m_list;
 	}
 
-	// Job 1: Columns
+	// Columns
 
 	[Fact]
 	public void Columns_HoldExColumnHeaders()
@@ -69,7 +69,7 @@ public class ExListViewTests : IDisposable
 		Assert.Equal( 4, lv.Columns.Count );
 	}
 
-	// Job 2: sorting on a header click
+	// Sorting on a header click
 
 	[Fact]
 	public void HeaderClicks_SortAscendingThenDescendingThenAnotherColumnAscending()
@@ -119,7 +119,7 @@ public class ExListViewTests : IDisposable
 		Assert.Equal( "c b a", lv.Texts( 0 ) );
 	}
 
-	// Job 3: editing a header caption
+	// Editing a header caption
 
 	[Fact]
 	public void EditColumnLabel_EnterRenamesTheColumn()
@@ -169,7 +169,7 @@ public class ExListViewTests : IDisposable
 		Assert.False( lv.Editing );
 	}
 
-	// Job 4: editing a cell
+	// Editing a cell
 
 	[Fact]
 	public void EditCell_EnterChangesTheCell()
@@ -225,7 +225,7 @@ public class ExListViewTests : IDisposable
 		Assert.False( e.CancelEdit );
 	}
 
-	// Job 5: header right-click
+	// Header right-click
 
 	[Fact]
 	public void HeaderRightClick_RaisesColumnRightClickAndOpensTheMenu()
@@ -245,7 +245,7 @@ public class ExListViewTests : IDisposable
 		Assert.Same( lv, menu.SourceControl );
 	}
 
-	// Job 6: AfterItemCheck
+	// AfterItemCheck
 
 	[Fact]
 	public void AfterItemCheck_FiresOnceAfterTheChange()
@@ -262,7 +262,7 @@ public class ExListViewTests : IDisposable
 		Assert.Single( checks );
 	}
 
-	// Job 7: column widths
+	// Column widths
 
 	[Fact]
 	public void DividerDoubleClick_WidensToTheCaption_ButACollapsedColumnStaysCollapsed()
@@ -282,7 +282,7 @@ public class ExListViewTests : IDisposable
 		Assert.Equal( 4, lv.Columns[ 2 ].Width );
 	}
 
-	// Job 8: column display order
+	// Column display order
 
 	[Fact]
 	public void ColumnDisplayOrder_IsSetAndRead()
@@ -293,7 +293,7 @@ public class ExListViewTests : IDisposable
 		Assert.Equal( new[] { lv.Columns[ 2 ], lv.Columns[ 0 ], lv.Columns[ 1 ] }, lv.GetColumnHeadersInDisplayOrder() );
 	}
 
-	// Job 9: scroll bars
+	// Scroll bars
 
 	[Fact]
 	public void ScrollBars_ShowWhenTheRowsOrColumnsOverflow()
@@ -311,7 +311,7 @@ public class ExListViewTests : IDisposable
 		Assert.True( lv.IsHorizontalScrollBarVisible );
 	}
 
-	// Job 10: item at a point
+	// Item at a point
 
 	[Fact]
 	public void GetItemFromPoint_FindsTheRowOrNone()
@@ -322,7 +322,7 @@ public class ExListViewTests : IDisposable
 		Assert.Equal( -1, lv.GetItemFromPoint( new Point( 5, row.Bottom + 50 ) ) );
 	}
 
-	// Job 11: Shift/Ctrl click
+	// Shift/Ctrl click
 
 	[Fact]
 	public void ShiftClick_IsPinnedToTheEndOfTheFirstColumn()
@@ -345,7 +345,7 @@ public class ExListViewTests : IDisposable
 		Assert.Equal( new[] { new Point( 250, 30 ), new Point( 100, 30 ) }, downs );
 	}
 
-	// Job 12: an open edit box closes
+	// An open edit box closes
 
 	[Fact]
 	public void EditBox_ClosesOnResizeScrollAndHeaderDrag()
@@ -363,7 +363,7 @@ public class ExListViewTests : IDisposable
 		Assert.Equal( new[] { "BeforeCell 0 1 1", "HideCell 0 1", "BeforeCell 0 1 1", "HideCell 0 1", "Hide 1" }, m_events );
 	}
 
-	// Job 13: sorted-column painting
+	// Sorted-column painting
 
 	[Fact]
 	public void SortedColumnPainting_ShadesRowsAndFillsTheHeader()
