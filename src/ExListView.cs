@@ -462,17 +462,16 @@ namespace Autodesk.AutoCAD.AcDxPublishUi
 			{
 				SetColumnSortImage( oldIndex, SortOrder.None );
 			}
-			// A negative new index means no sort column. The old image has already been cleared,
-			// the old column is no longer tracked, and nothing else is drawn.
+			// At most one column is tracked as sorted: the previous sort column is dropped, also
+			// when there is no new one, and the Contains check below keeps out duplicates.
+			m_filteredColumns.Remove( oldIndex );
+			// A negative new index means no sort column. The old image has already been cleared
+			// and nothing else is drawn.
 			if ( newIndex < 0 )
 			{
-				m_filteredColumns.Remove( oldIndex );
 				return;
 			}
 			SetColumnSortImage( newIndex, Sorting );
-			// At most one column is tracked as sorted: the previous sort column is dropped and the
-			// new one added once, and the Contains check keeps out duplicates.
-			m_filteredColumns.Remove( oldIndex );
 			if ( !m_filteredColumns.Contains( newIndex ) )
 			{
 				m_filteredColumns.Add( newIndex );
